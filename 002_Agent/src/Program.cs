@@ -13,6 +13,42 @@ using SelviTor.Local.Agent;
 using SelviTor.Core.Api;
 using SelviTor.Core.Local;
 
+// PdfText braucht Codepage 1252.
+System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+string dataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SelviTorLocal");
+System.IO.Directory.CreateDirectory(dataDir);
+AgentLog log = new(System.IO.Path.Combine(dataDir, "agent.log"));
+string settingsPath = System.IO.Path.Combine(dataDir, "settings.json");
+bool firstRun = !System.IO.File.Exists(settingsPath);
+LocalSettingsStore store = new(settingsPath, CreateDefaultSettings);
+int port = store.Current.Port;
+using LocalSearchService local = new(dataDir, store, new DesktopFileOpener(), log: log.Write);
+LocalEndpoints endpoints = new() { store = store, port = port, access = new LocalAccess(store, port), local = local, log = log, firstRun = firstRun };
+log.Write($"selviTor Local {LocalSearchService.Version} auf http://127.0.0.1:{port}/ – Daten in {dataDir}");
+local.Start();
+
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.ConfigureKestrel(endpoints.ConfigureKestrel);
+builder.Services.ConfigureHttpJsonOptions(ConfigureJsonOptions);
+var app = builder.Build();
+app.Use(endpoints.GuardBrowser);
+// Handlers that take only the HttpContext go through Delegate, else MapPost would treat them as a
+// RequestDelegate and drop the IResult they return.
+app.MapGet("/", endpoints.ShowHome);
+app.MapPost("/open", (Delegate)endpoints.OpenFromForm);
+app.MapPost("/settings", (Delegate)endpoints.SaveSettings);
+app.MapPost("/rescan", (Delegate)endpoints.RebuildIndex);
+app.MapPost("/disconnect", (Delegate)endpoints.DisconnectFromForm);
+app.MapGet("/connect", endpoints.ShowConnectPage);
+app.MapPost("/connect", (Delegate)endpoints.SubmitConnectDecision);
+app.MapGet("/health", HealthCheck);
+app.MapGet("/api/status", endpoints.GetStatus);
+app.MapGet("/api/search", endpoints.SearchIndex);
+app.MapGet("/api/ai", endpoints.AiSearch);
+app.MapPost("/api/open", (Delegate)endpoints.OpenFromJson);
+app.MapPost("/api/disconnect", endpoints.Disconnect);
+app.Run();
+
 public partial class Program
 {
     /// <summary>
@@ -63,6 +99,32 @@ public partial class Program
             o.ListenLocalhost(port); // nur diese Maschine
             // 64 * 1024 = 65536 bytes; Kestrel rejects larger bodies.
             o.Limits.MaxRequestBodySize = 64 * 1024; // Anfragen sind klein
+        }
+
+        /// <summary>
+        /// Refuses a Host header other than this machine with the agent's port (DNS rebinding). A
+        /// known origin gets its exact value back as the CORS answer; its preflight ends here.
+        /// </summary>
+        internal async Task GuardBrowser(HttpContext ctx, RequestDelegate next)
+        {
+            if (!access.IsAllowedHost(ctx.Request.Host.Value ?? ""))
+            {
+                ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return;
+            }
+            if (GetOrigin(ctx) is { } origin && access.IsKnownOrigin(origin))
+            {
+                ctx.Response.Headers.AccessControlAllowOrigin = origin;
+                ctx.Response.Headers.Vary = "Origin";
+                if (HttpMethods.IsOptions(ctx.Request.Method))
+                {
+                    ctx.Response.Headers.AccessControlAllowMethods = ctx.Request.Headers.AccessControlRequestMethod;
+                    ctx.Response.Headers.AccessControlAllowHeaders = "Authorization, Content-Type";
+                    ctx.Response.StatusCode = StatusCodes.Status204NoContent;
+                    return;
+                }
+            }
+            await next(ctx);
         }
 
         internal LocalConnection? ValidateConnection(HttpContext ctx) => access.Validate(LocalAccess.BearerToken(ctx.Request.Headers.Authorization), GetOrigin(ctx));
@@ -132,7 +194,7 @@ public partial class Program
             }
             string displayName = AgentPages.Label(cleanOrigin, name);
             string nonce = access.NewNonce(cleanOrigin, @return, displayName);
-            return AgentPages.Html(ctx, AgentPages.Connect(cleanOrigin, displayName, nonce), origin: cleanOrigin);
+            return AgentPages.Html(ctx, AgentPages.Connect(cleanOrigin, displayName, nonce), formAction: cleanOrigin);
         }
 
         internal async Task<IResult> SubmitConnectDecision(HttpContext ctx)

@@ -476,6 +476,97 @@ public sealed partial class LocalIndex : IDisposable
 
     // --- Überwachung --------------------------------------------------------
 
+    /// <summary>
+    /// Der Hintergrund-Arbeiter: laden, abgleichen, Ordner überwachen, dann Änderungen einzeln
+    /// anwenden, bis Dispose ihn anhält.
+    /// </summary>
+    async Task RunAsync(CancellationToken ct)
+    {
+        try
+        {
+            Load();
+            Rescan(false, ct);
+            var nextScan = DateTime.UtcNow + RescanInterval;
+            while (!ct.IsCancellationRequested)
+            {
+                // Schläft bis zur nächsten Meldung, höchstens bis zum fälligen Voll-Scan oder Speichern.
+                var due = _dirty ? Min(nextScan, _lastSave + SaveDelay) : nextScan;
+                using (var wake = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    wake.CancelAfter(Max(due - DateTime.UtcNow, TimeSpan.Zero));
+                    try { await _changes.Reader.WaitToReadAsync(wake.Token).ConfigureAwait(false); }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+                }
+                while (_changes.Reader.TryRead(out var path))
+                {
+                    if (path.Length > 0)
+                        Apply(path, ct);
+                }
+                if (_rescanRequested || DateTime.UtcNow >= nextScan)
+                {
+                    _rescanRequested = false;
+                    var rebuild = _rebuildRequested;
+                    _rebuildRequested = false;
+                    Rescan(rebuild, ct);
+                    nextScan = DateTime.UtcNow + RescanInterval;
+                }
+                if (_dirty && DateTime.UtcNow - _lastSave >= SaveDelay)
+                    Save();
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            LastError = ex.Message;
+            _log?.Invoke("Lokale Suche angehalten: " + ex);
+        }
+
+        static DateTime Min(DateTime a, DateTime b) => a < b ? a : b;
+        static TimeSpan Max(TimeSpan a, TimeSpan b) => a > b ? a : b;
+    }
+
+    /// <summary>
+    /// Voll-Scan; Inhalte werden neu gelesen, wenn verlangt oder wenn sich die Inhalts-Einstellungen
+    /// geändert haben. Danach überwachen neue Watcher die aktuellen Ordner.
+    /// </summary>
+    void Rescan(bool rebuild, CancellationToken ct)
+    {
+        var state = Fingerprint(_settings());
+        Scan(rebuild || ContentSettingChanged(state), ct);
+        WriteState(state);
+        Watch();
+    }
+
+    void Watch()
+    {
+        foreach (var w in _watchers)
+            w.Dispose();
+        _watchers.Clear();
+        foreach (var root in ResolveFolders(_settings().Folders))
+        {
+            try
+            {
+                var w = new FileSystemWatcher(root)
+                {
+                    IncludeSubdirectories = true,
+                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size
+                };
+                w.Created += (_, e) => Notify(e.FullPath);
+                w.Changed += (_, e) => Notify(e.FullPath);
+                w.Deleted += (_, e) => Notify(e.FullPath);
+                w.Renamed += (_, e) => { Notify(e.OldFullPath); Notify(e.FullPath); };
+                w.EnableRaisingEvents = true;
+                _watchers.Add(w);
+            }
+            catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
+            {
+                _log?.Invoke($"Ordner wird nicht überwacht ({root}): {ex.Message}");
+            }
+        }
+    }
+
     void Apply(string path, CancellationToken ct)
     {
         // Settings are re-read for each notice, so changes to folders or exclusions apply

@@ -84,6 +84,10 @@ public Task<LocalAiResponse> AiSearchAsync(string query, CancellationToken ct = 
         return Task.CompletedTask;
     }
 
+    /// <summary>Only a file the index holds is handed to the opener; any other id gives false.</summary>
+    public Task<bool> OpenAsync(string id, bool reveal) =>
+        Index.TryGetIndexedPath(id) is { } path ? _opener.OpenAsync(path, reveal) : Task.FromResult(false);
+
     // ---- folder picking ------------------------------------------------
 
     public bool CanChooseFolders => _pickFiles is null;
@@ -93,7 +97,7 @@ public Task<LocalAiResponse> AiSearchAsync(string query, CancellationToken ct = 
     public Task RebuildAsync(CancellationToken ct = default)
     {
         // This requests a rescan whether or not any setting changed.
-        Index.RequestRescan(force: true);
+        Index.RequestRescan(rebuild: true);
         return Task.CompletedTask;
     }
 

@@ -35,6 +35,22 @@ public sealed class AiSearchService
     }
 }
 
+/// <summary>Einschätzung einzelner Suchbegriffe für die KI-Stufe.</summary>
+public static class AiClient
+{
+    /// <summary>Häufige Funktionswörter (normalisiert wie der Tokenizer) ohne eigene Bedeutung.</summary>
+    private static readonly HashSet<string> FunctionWords = new(StringComparer.Ordinal)
+    {
+        "der", "die", "das", "den", "dem", "des", "ein", "eine", "einen", "und", "oder", "mit", "von", "fur",
+        "auf", "aus", "bei", "nach", "uber", "unter", "wie", "was", "wer", "ist", "sind", "nicht",
+        "the", "and", "for", "with", "from", "that", "this", "are", "was", "not", "how", "what"
+    };
+
+    /// <summary>Ob ein Begriff Bedeutung trägt: keine reine Zahl und kein Funktionswort.</summary>
+    public static bool IsDescriptive(string term) =>
+        !term.All(char.IsDigit) && !FunctionWords.Contains(term);
+}
+
 /// <summary>Failure talking to the model.</summary>
 public sealed class AiServiceException : Exception
 {

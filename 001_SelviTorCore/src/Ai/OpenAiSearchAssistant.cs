@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -171,6 +172,57 @@ public sealed partial class OpenAiSearchAssistant : ISearchAssistant
         };
         // Status is set so callers can tell codes apart without parsing the German message text.
         throw new AiServiceException(message, null) { Status = status };
+    }
+
+    /// <summary>
+    /// Ruft <c>chat/completions</c> auf und liefert den Text der ersten Antwort. Lehnt der Dienst
+    /// <c>response_format</c> ab (400), wird ohne gefragt und das für alle weiteren Aufrufe gemerkt.
+    /// </summary>
+    private async Task<string> CompleteJsonAsync(string system, string user, CancellationToken ct)
+    {
+        while (true)
+        {
+            var jsonMode = _jsonMode;
+            var body = new JsonObject
+            {
+                ["model"] = options.Model,
+                ["messages"] = new JsonArray(
+                    new JsonObject { ["role"] = "system", ["content"] = system },
+                    new JsonObject { ["role"] = "user", ["content"] = user }),
+                ["max_tokens"] = options.MaxTokens
+            };
+            if (jsonMode)
+                body["response_format"] = new JsonObject { ["type"] = "json_object" };
+            using var request = new HttpRequestMessage(HttpMethod.Post, Url("chat/completions"))
+            {
+                Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")
+            };
+            Authorize(request);
+            HttpResponseMessage response;
+            try
+            {
+                response = await SendAsync(request, ct).ConfigureAwait(false);
+            }
+            catch (AiServiceException e) when (jsonMode && e.Status == HttpStatusCode.BadRequest)
+            {
+                _jsonMode = false;
+                continue;
+            }
+            using (response)
+            {
+                var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    using var document = JsonDocument.Parse(text);
+                    if (document.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() is { } content)
+                        return content;
+                }
+                catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or IndexOutOfRangeException)
+                {
+                }
+                throw new AiServiceException("Unerwartete Antwort des KI-Dienstes.");
+            }
+        }
     }
 
     private void Authorize(HttpRequestMessage request)

@@ -75,6 +75,23 @@ internal ref struct PostingReader(ReadOnlySpan<byte> data)
     public int PosCount, PosOffset;
     public readonly ReadOnlySpan<byte> Data => _data;
 
+    /// <summary>
+    /// Liest den nächsten Eintrag; die Positionen werden nur übersprungen, PosOffset zeigt auf sie.
+    /// </summary>
+    public bool MoveNext()
+    {
+        if (_pos >= _data.Length)
+            return false;
+        Doc += ReadVarint(_data, ref _pos);
+        BodyTf = ReadVarint(_data, ref _pos);
+        TitleTf = ReadVarint(_data, ref _pos);
+        PosCount = ReadVarint(_data, ref _pos);
+        PosOffset = _pos;
+        for (var i = 0; i < PosCount; i++)
+            ReadVarint(_data, ref _pos);
+        return true;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static int ReadVarint(ReadOnlySpan<byte> data, ref int pos)
     {

@@ -407,6 +407,67 @@ public sealed partial class SearchIndex
         return head;
     }
 
+    /// <summary>
+    /// Strenges UND: läuft über die kürzeste Liste und sucht jedes Dokument in den übrigen
+    /// (aufsteigende Doc-Ids). title:-Terme brauchen einen Titeltreffer, jede Phrase muss stehen.
+    /// </summary>
+    private int SearchAll(ParsedQuery query, SearchOptions options, List<Decoded> required,
+        Dictionary<string, Decoded> byTerm, List<Decoded> excluded, float avgLen,
+        PriorityQueue<SearchHit, double> heap, int heapSize)
+    {
+        var phrases = query.Phrases.Select(p => p.Select(t => required.IndexOf(byTerm[t])).ToArray()).ToList();
+        var order = Enumerable.Range(0, required.Count).OrderBy(k => required[k].Count).ToArray();
+        var match = new int[required.Count];
+        var posA = new int[32];
+        var posB = new int[32];
+        var lead = required[order[0]];
+        var matched = 0;
+        for (var i = 0; i < lead.Count; i++)
+        {
+            var docId = lead.Docs[i];
+            match[order[0]] = i;
+            var all = true;
+            for (var k = 1; k < order.Length && all; k++)
+            {
+                // Die Cursor in match laufen nur vorwärts, weil die Doc-Ids aufsteigen.
+                var d = required[order[k]];
+                var c = match[order[k]];
+                while (c < d.Count && d.Docs[c] < docId) c++;
+                if (c == d.Count)
+                    return matched;
+                match[order[k]] = c;
+                all = d.Docs[c] == docId;
+            }
+            if (!all)
+                continue;
+            var titleMissing = false;
+            for (var k = 0; k < required.Count && !titleMissing; k++)
+                titleMissing = required[k].TitleOnly && required[k].TitleTf[match[k]] == 0;
+            if (titleMissing || phrases.Any(p => !PhraseMatches(required, match, p, posA, posB)))
+                continue;
+            var meta = _docs[docId];
+            if (!Accept(meta, docId, query, options, excluded))
+                continue;
+            var score = 0f;
+            for (var k = 0; k < required.Count; k++)
+                score += Bm25(required[k], match[k], meta, avgLen);
+            matched++;
+            Push(heap, heapSize, meta, score, options.Sort);
+        }
+        return matched;
+    }
+
+    /// <summary>
+    /// The term frequency weights a title hit as 4 body hits, in BM25 form with k1 1.2 and b 0.75.
+    /// With bodyTf 2, titleTf 1 and average length: 6*2.2/(6+1.2) ≈ 1.83 × Idf. A title: term
+    /// counts its title hits only.
+    /// </summary>
+    private static float Bm25(Decoded d, int i, DocMeta m, float avgLen)
+    {
+        var length = (d.TitleOnly ? 0 : d.BodyTf[i]) + 4f * d.TitleTf[i];
+        return d.Idf * (length * (1.2f + 1)) / (length + 1.2f * (1 - 0.75f + 0.75f * m.Length / avgLen));
+    }
+
     private int SearchAny(ParsedQuery query, SearchOptions options, List<Decoded> required, List<Decoded> excluded,
         float avgLen, PriorityQueue<SearchHit, double> heap, int heapSize)
     {
@@ -420,11 +481,7 @@ public sealed partial class SearchIndex
                 var m = _docs[docId];
                 if (m.Deleted)
                     continue;
-                // The term frequency weights a title hit as 4 body hits, in BM25 form with k1 1.2
-                // and b 0.75. With bodyTf 2, titleTf 1 and average length: 6*2.2/(6+1.2) ≈ 1.83 ×
-                // Idf.
-                var length = d.BodyTf[i] + 4f * d.TitleTf[i];
-                var s = d.Idf * (length * (1.2f + 1)) / (length + 1.2f * (1 - 0.75f + 0.75f * m.Length / avgLen));
+                var s = Bm25(d, i, m, avgLen);
                 docs.TryGetValue(docId, out var cur);
                 docs[docId] = (cur.sum + s, cur.hits + 1);
             }
@@ -624,6 +681,50 @@ public sealed partial class SearchIndex
         try { for (var i = 0; i < result.Count; i++) result[i] = Display(result[i]); }
         finally { _lock.ExitReadLock(); }
         return result;
+    }
+
+    /// <summary>
+    /// Entfernt gelöschte Slots: die lebenden Dokumente werden neu durchnummeriert (Reihenfolge
+    /// bleibt), jede Postingliste samt Positionen neu geschrieben, Terme ohne lebendes Dokument fallen weg.
+    /// </summary>
+    public void Compact()
+    {
+        _lock.EnterWriteLock();
+        try
+        {
+            var map = new int[_docs.Count];
+            var live = new List<DocMeta>(_liveDocs);
+            for (var i = 0; i < _docs.Count; i++)
+            {
+                map[i] = _docs[i].Deleted ? -1 : live.Count;
+                if (!_docs[i].Deleted)
+                    live.Add(_docs[i]);
+            }
+            var positions = new int[32];
+            foreach (var term in _terms.Keys.ToList())
+            {
+                var old = _terms[term];
+                var pl = new PostingList();
+                var reader = old.GetReader();
+                while (reader.MoveNext())
+                {
+                    if (map[reader.Doc] < 0)
+                        continue;
+                    var n = PostingList.ReadPositions(old.Data, reader.PosOffset, reader.PosCount, positions);
+                    pl.Add(map[reader.Doc], reader.BodyTf, reader.TitleTf, positions.AsSpan(0, n));
+                }
+                if (pl.Count > 0)
+                    _terms[term] = pl;
+                else if (_terms.Remove(term))
+                    _surface.Remove(term);
+            }
+            _docs.Clear();
+            _docs.AddRange(live);
+            foreach (var url in _urlToDoc.Keys.ToList())
+                _urlToDoc[url] = map[_urlToDoc[url]];
+            _version++;
+        }
+        finally { _lock.ExitWriteLock(); }
     }
 
     // ---------- Persistenz ----------

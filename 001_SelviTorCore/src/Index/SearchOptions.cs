@@ -14,18 +14,6 @@ public sealed class SearchOptions
     public bool AllowRelaxed { get; init; }
 }
 
-public enum SortMode
-{
-    /// <summary>
-    /// Relevance has value 0, so it is the default for an unset SortMode. Reordering the members
-    /// changes that default.
-    /// </summary>
-    Relevance,
-    Priority,
-    Angle,
-    Fetched
-}
-
 public sealed class SearchHits
 {
     /// <summary>
