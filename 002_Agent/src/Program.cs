@@ -15,11 +15,11 @@ using SelviTor.Core.Local;
 
 // PdfText braucht Codepage 1252.
 System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-string dataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SelviTorLocal");
-System.IO.Directory.CreateDirectory(dataDir);
-AgentLog log = new(System.IO.Path.Combine(dataDir, "agent.log"));
-string settingsPath = System.IO.Path.Combine(dataDir, "settings.json");
-bool firstRun = !System.IO.File.Exists(settingsPath);
+string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SelviTorLocal");
+Directory.CreateDirectory(dataDir);
+AgentLog log = new(Path.Combine(dataDir, "agent.log"));
+string settingsPath = Path.Combine(dataDir, "settings.json");
+bool firstRun = !File.Exists(settingsPath);
 LocalSettingsStore store = new(settingsPath, CreateDefaultSettings);
 int port = store.Current.Port;
 using LocalSearchService local = new(dataDir, store, new DesktopFileOpener(), log: log.Write);

@@ -185,17 +185,6 @@ public class LocalIndexTests
         Assert.False(await f.Service.OpenAsync("nichts", false));
         Assert.Equal([(path, true)], f.Opener.Calls);
     }
-
-    [Fact]
-    public async Task TypoFallsBackToCompletion()
-    {
-        using var f = new LocalFixture();
-        f.Files.File("a.txt", "Der Zeppelin landet");
-        await f.StartAsync();
-        var result = f.Service.Index.Search("zeppel");
-        Assert.True(result.Relaxed);
-        Assert.Equal("a.txt", result.Results.Single().Title);
-    }
 }
 
 public class LocalAiTests

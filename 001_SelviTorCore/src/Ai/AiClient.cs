@@ -43,7 +43,7 @@ public static class AiClient
     {
         "der", "die", "das", "den", "dem", "des", "ein", "eine", "einen", "und", "oder", "mit", "von", "fur",
         "auf", "aus", "bei", "nach", "uber", "unter", "wie", "was", "wer", "ist", "sind", "nicht",
-        "the", "and", "for", "with", "from", "that", "this", "are", "was", "not", "how", "what"
+        "the", "and", "for", "with", "from", "that", "this", "are", "not", "how", "what"
     };
 
     /// <summary>Ob ein Begriff Bedeutung trägt: keine reine Zahl und kein Funktionswort.</summary>

@@ -176,7 +176,7 @@ public sealed partial class OpenAiSearchAssistant : ISearchAssistant
 
     /// <summary>
     /// Ruft <c>chat/completions</c> auf und liefert den Text der ersten Antwort. Lehnt der Dienst
-    /// <c>response_format</c> ab (400), wird ohne gefragt und das für alle weiteren Aufrufe gemerkt.
+    /// <c>response_format</c> ab (400), fragt er ohne es erneut und merkt sich das für alle weiteren Aufrufe.
     /// </summary>
     private async Task<string> CompleteJsonAsync(string system, string user, CancellationToken ct)
     {
