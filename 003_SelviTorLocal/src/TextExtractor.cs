@@ -39,7 +39,7 @@ internal static class TextExtractor
     /// <summary>Elemente, nach denen ein Wortabstand steht (Absatz, Tabulator, Zeilenumbruch, Zelle).</summary>
     static readonly HashSet<string> Breaks = new(StringComparer.Ordinal)
     {
-        "p", "h", "tab", "br", "s", "line-break", "si", "c", "tc", "table-cell"
+        "p", "h", "tab", "br", "s", "line-break", "si", "table-cell"
     };
 
     public static bool CanExtract(string path)
