@@ -714,9 +714,12 @@ public sealed partial class SearchIndex
                     pl.Add(map[reader.Doc], reader.BodyTf, reader.TitleTf, positions.AsSpan(0, n));
                 }
                 if (pl.Count > 0)
+                {
                     _terms[term] = pl;
-                else if (_terms.Remove(term))
-                    _surface.Remove(term);
+                    continue;
+                }
+                _terms.Remove(term);
+                _surface.Remove(term);
             }
             _docs.Clear();
             _docs.AddRange(live);
