@@ -103,10 +103,12 @@ internal static class TextExtractor
     static string ReadText(string path, int maxChars)
     {
         byte[] data;
+        bool cut;
         using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
         {
             data = new byte[(int)Math.Min(f.Length, (long)maxChars * 3)];
             Array.Resize(ref data, f.ReadAtLeast(data, data.Length, throwOnEndOfStream: false));
+            cut = data.Length < f.Length;
         }
         var bytes = data.AsSpan();
         if (bytes.StartsWith("\xEF\xBB\xBF"u8))
@@ -115,8 +117,8 @@ internal static class TextExtractor
             return Encoding.Unicode.GetString(bytes[2..]);
         if (bytes.StartsWith([(byte)0xFE, (byte)0xFF]))
             return Encoding.BigEndianUnicode.GetString(bytes[2..]);
-        // Ein am Ende abgeschnittenes Zeichen macht gültiges UTF-8 nicht ungültig.
-        return Utf8.IsValid(bytes[..Math.Max(0, bytes.Length - 3)]) ? Encoding.UTF8.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+        // Ein beim Kürzen abgeschnittenes Zeichen macht gültiges UTF-8 nicht ungültig.
+        return Utf8.IsValid(cut ? bytes[..Math.Max(0, bytes.Length - 3)] : bytes) ? Encoding.UTF8.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
     }
 
     static string ReadPackage(string path, Func<string, bool> part, int maxChars)

@@ -103,6 +103,7 @@ public class LocalIndexTests
         f.Files.File("liste.txt", "Einkauf: Äpfel für den Tapir");
         f.Files.File("src/Programm.cs", "class Axolotl { }");
         File.WriteAllBytes(Path.Combine(dir, "alt.txt"), Encoding.GetEncoding(1252).GetBytes("Grüße vom Gürteltier"));
+        File.WriteAllBytes(Path.Combine(dir, "ende.txt"), Encoding.GetEncoding(1252).GetBytes("Tschüß"));
         await f.StartAsync();
 
         Assert.Equal("bericht.pdf", f.Titles("kolibri"));
@@ -114,6 +115,7 @@ public class LocalIndexTests
         Assert.Equal("liste.txt", f.Titles("apfel tapir"));
         Assert.Equal("Programm.cs", f.Titles("axolotl"));
         Assert.Equal("alt.txt", f.Titles("gurteltier"));
+        Assert.Equal("ende.txt", f.Titles("tschuss"));
         var hit = f.Service.Index.Search("kolibri").Results.Single();
         Assert.Equal("PDF", hit.Type);
         Assert.Contains(hit.Snippet, p => p.Hit && p.Text == "Kolibri");
