@@ -1,6 +1,7 @@
 using System.Net;
 using SelviTor.Core.Ai;
 using SelviTor.Core.Api;
+using SelviTor.Core.Html;
 using SelviTor.Core.Index;
 
 namespace SelviTor.Tests;
@@ -28,6 +29,17 @@ public class SearchIndexTests
         Assert.Equal("a,c", Find(index, "holz -metall"));
         Assert.Equal("b", Find(index, "intitle:rechnung"));
         Assert.Equal("", Find(index, "intitle:holz"));
+    }
+
+    [Fact]
+    public void PagingSortAndRangeApply()
+    {
+        var index = new SearchIndex();
+        foreach (var (url, num) in new[] { ("a", 3.0), ("b", 1.0), ("c", 2.0), ("d", 4.0) })
+            index.AddOrUpdate("file:///" + url, "Holz", "Holz", "lokal", null, 1, num);
+        var page = index.Search(QueryParser.Parse("holz"), new SearchOptions { Offset = 1, Count = 2, Sort = SortMode.NumDescending, MinNum = 2 });
+        Assert.Equal(["a", "c"], page.Hits.Select(h => h.Doc.Url[8..]));
+        Assert.Equal(3, page.Total);
     }
 
     [Fact]
@@ -69,6 +81,18 @@ public class SearchIndexTests
         var index = Sample();
         Assert.Equal(["garten", "gartenzaun"], index.CompleteTerm("gar", 5));
         Assert.Empty(index.CompleteTerm("", 5));
+    }
+}
+
+public class HtmlExtractorTests
+{
+    [Fact]
+    public void LanguageAndRobotsMetaAreRead()
+    {
+        var page = HtmlExtractor.Extract("<html lang=\"de-DE\"><meta name=\"robots\" content=\"noindex\"><p>Text</p></html>", new Uri("https://x.test/"));
+        Assert.Equal("de", page.Lang);
+        Assert.True(page.NoIndex);
+        Assert.False(page.NoFollow);
     }
 }
 

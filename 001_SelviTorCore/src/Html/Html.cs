@@ -23,9 +23,9 @@ public sealed class PageContent
     public string Title { get; set; } = "";
     public string Description { get; set; } = "";
     public string? Canonical { get; set; }
-    public string? Lang { set => _lang = value; }
-    public bool NoIndex { set => _noIndex = value; }
-    public bool NoFollow { set => _noFollow = value; }
+    public string? Lang { get => _lang; set => _lang = value; }
+    public bool NoIndex { get => _noIndex; set => _noIndex = value; }
+    public bool NoFollow { get => _noFollow; set => _noFollow = value; }
     public string Text { get; set; } = "";
     public List<string> Links { get; } = [];
     public List<PageImage> Images { get; } = [];

@@ -32,8 +32,8 @@ public static class UrlNormalizer
 
         var sb = new System.Text.StringBuilder(uri.AbsoluteUri.Length);
         // IdnHost gives the ASCII form, so Unicode and punycode spellings of a host normalize the
-        // same.
-        sb.Append(uri.Scheme).Append("://").Append(uri.IdnHost.ToLowerInvariant());
+        // same. An IPv6 host keeps its brackets, which IdnHost drops.
+        sb.Append(uri.Scheme).Append("://").Append((uri.HostNameType == UriHostNameType.IPv6 ? uri.Host : uri.IdnHost).ToLowerInvariant());
         if (!uri.IsDefaultPort) sb.Append(':').Append(uri.Port);
 
         var path = uri.AbsolutePath;

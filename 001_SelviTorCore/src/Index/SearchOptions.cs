@@ -3,13 +3,13 @@ namespace SelviTor.Core.Index;
 public sealed class SearchOptions
 {
     public int Count { get; init; } = 10;
-    public int Offset { get; }
-    public SortMode Sort { get; }
+    public int Offset { get; init; }
+    public SortMode Sort { get; init; }
     /// <summary>Range filter on <see cref="DocMeta.Num"/>.</summary>
-    public double? MinNum { get; }
-    public double? MaxNum { get; }
+    public double? MinNum { get; init; }
+    public double? MaxNum { get; init; }
     /// <summary>Cap per host; 0 disables.</summary>
-    public int MaxPerHost { get; }
+    public int MaxPerHost { get; init; }
     /// <summary>When strict AND matches nothing, allow a relaxed retry.</summary>
     public bool AllowRelaxed { get; init; }
 }
