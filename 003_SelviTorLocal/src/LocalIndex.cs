@@ -346,7 +346,9 @@ public sealed partial class LocalIndex : IDisposable
             };
             Parallel.ForEach(files, opt, file =>
             {
-                var id = IdOf(file.FullName);
+                string id;
+                try { id = IdOf(file.FullName); }
+                catch (UriFormatException) { return; }
                 lock (seen)
                     seen.Add(id);
                 if (IndexFile(file, settings, forceContent))
@@ -585,7 +587,9 @@ public sealed partial class LocalIndex : IDisposable
         if (!roots.Any(r => IsUnder(full, r)))
             return;
         // Verbergen, Ausschließen: was nicht durchsucht wird, bleibt es auch, wenn es sich ändert.
-        var exclude = new HashSet<string>(settings.Exclude, StringComparer.OrdinalIgnoreCase);
+        var exclude = new HashSet<string>(
+            settings.Exclude.Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()),
+            StringComparer.OrdinalIgnoreCase);
 
         // Pfade unter Punkt-Ordnern oder ausgeschlossenen Namen bleiben draußen, wie beim Scan.
         var relative = full[roots.First(r => IsUnder(full, r)).Length..];

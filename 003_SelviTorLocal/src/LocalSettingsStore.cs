@@ -70,7 +70,7 @@ public sealed class LocalSettingsStore
             _current = settings;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
                 // The temp file plus move keeps a partly written settings file from replacing the
                 // old one.
                 var tmp = FilePath + ".tmp";

@@ -81,7 +81,9 @@ internal static class PdfText
             var dict = Dictionary(data, kw);
             // Images and fonts are not text, and content streams do not carry cross-reference or
             // metadata keys, so those are the streams that show-text can only come from a page.
+            // Compact font programs (FontFile3) name their subtype instead of a /Length1.
             if (dict.IndexOf("/Image"u8) >= 0 || dict.IndexOf("/Length1"u8) >= 0
+             || dict.IndexOf("/Type1C"u8) >= 0 || dict.IndexOf("/CIDFontType0C"u8) >= 0 || dict.IndexOf("/OpenType"u8) >= 0
              || dict.IndexOf("/FontFile"u8) >= 0 || dict.IndexOf("/XRef"u8) >= 0
              || dict.IndexOf("/Metadata"u8) >= 0) continue;
             // /Fl is the abbreviation the specification's table of abbreviations allows inside inline
