@@ -303,6 +303,10 @@ public sealed partial class LocalIndex : IDisposable
     static string Fingerprint(LocalSettings s) =>
         string.Join(';', s.Folders) + "|" + string.Join(';', s.Exclude) + "|" + s.IndexContents + "," + s.MaxFileMegabytes;
 
+    /// <summary>Exclusions as scan and watcher match them: trimmed, blank entries dropped, case ignored.</summary>
+    static HashSet<string> ExcludeSet(LocalSettings s) =>
+        new(s.Exclude.Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()), StringComparer.OrdinalIgnoreCase);
+
     void WriteState(string state)
     {
         // A failed write is ignored, and the next comparison uses the older state.
@@ -321,9 +325,7 @@ public sealed partial class LocalIndex : IDisposable
         // Settings are read once, so a change during the scan cannot mix two configurations.
         var settings = _settings();
         var roots = ResolveFolders(settings.Folders);
-        var exclude = new HashSet<string>(
-            settings.Exclude.Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()),
-            StringComparer.OrdinalIgnoreCase);
+        var exclude = ExcludeSet(settings);
 
         // Ordinal comparison matches the ids produced by IdOf. The set is locked because ForEach
         // adds to it concurrently.
@@ -587,9 +589,7 @@ public sealed partial class LocalIndex : IDisposable
         if (!roots.Any(r => IsUnder(full, r)))
             return;
         // Verbergen, Ausschließen: was nicht durchsucht wird, bleibt es auch, wenn es sich ändert.
-        var exclude = new HashSet<string>(
-            settings.Exclude.Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()),
-            StringComparer.OrdinalIgnoreCase);
+        var exclude = ExcludeSet(settings);
 
         // Pfade unter Punkt-Ordnern oder ausgeschlossenen Namen bleiben draußen, wie beim Scan.
         var relative = full[roots.First(r => IsUnder(full, r)).Length..];
