@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using SelviTor.Core.Ai;
@@ -10,7 +11,7 @@ using SelviTor.Core.Text;
 namespace SelviTor.Local;
 
 /// <summary>
-/// Klicksuche mit KI-Stufe (spec/ai.md §8): Die <see cref="LocalIndex"/> findet
+/// Klicksuche mit KI-Stufe: Die <see cref="LocalIndex"/> findet
 /// klassisch (exakte Treffer sofort); wenn nichts kommt, erweitert die KI die
 /// Suchbegriffe (eigener Konto-Key im LAN oder selviTor-Server), zusätzliche
 /// Suchen mit Normalisierung, optional Ranking.
@@ -47,7 +48,7 @@ public sealed class LocalAiSearch : IDisposable
         }
     }
 
-    /// <summary>Ohne Erlaubnis (spec/ai.md §8.4) gehen keine Ergebnisauszüge raus.</summary>
+    /// <summary>Ohne Erlaubnis gehen keine Ergebnisauszüge raus.</summary>
     public static bool MaySendExcerpts(LocalAiSettings ai) => ai.SendExcerpts || IsLoopback(ai.BaseUrl);
 
     public static bool IsLoopback(string url) =>
@@ -56,7 +57,7 @@ public sealed class LocalAiSearch : IDisposable
     private static bool IsHttpUrl(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp);
 
-    /// <summary>KI-Stufe zur Klicksuche (spec/ai.md §8.4).</summary>
+    /// <summary>KI-Stufe zur Klicksuche.</summary>
     public async Task<LocalAiResponse> SearchAsync(string q, CancellationToken ct = default)
     {
         var query = QueryParser.Parse(q);
@@ -163,8 +164,8 @@ public sealed class LocalAiSearch : IDisposable
         }
         catch (HttpRequestException e)
         {
-            return LocalAiResponse.Of(query.Raw, (int?)e.StatusCode == 429 ? "busy" : "failed",
-                mode, (int?)e.StatusCode == 429 ? "Zu viele KI-Anfragen in kurzer Zeit – bitte einen Moment warten." : "Der selviTor-Server ist nicht erreichbar.");
+            return LocalAiResponse.Of(query.Raw, e.StatusCode == HttpStatusCode.TooManyRequests ? "busy" : "failed",
+                mode, e.StatusCode == HttpStatusCode.TooManyRequests ? "Zu viele KI-Anfragen in kurzer Zeit – bitte einen Moment warten." : "Der selviTor-Server ist nicht erreichbar.");
         }
         catch (JsonException)
         {
@@ -177,7 +178,7 @@ public sealed class LocalAiSearch : IDisposable
         var url = serverUrl.TrimEnd('/') + "/api/ai/expand?kind=files&q=" + Uri.EscapeDataString(query);
         using var r = await _http.GetAsync(url, ct).ConfigureAwait(false);
         // A 404 counts as a server without the AI stage and yields "off".
-        if ((int)r.StatusCode == 404) // alter Server ohne KI-Stufe
+        if (r.StatusCode == HttpStatusCode.NotFound) // alter Server ohne KI-Stufe
             return new AiKeywordsResponse(query, "off", null, new List<string>());
         r.EnsureSuccessStatusCode();
         return await r.Content.ReadFromJsonAsync(LocalJsonContext.Default.AiKeywordsResponse, ct).ConfigureAwait(false)
