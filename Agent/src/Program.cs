@@ -162,11 +162,11 @@ public partial class Program
             {
                 return Results.Unauthorized();
             }
-            using System.Text.Json.JsonDocument body = await System.Text.Json.JsonDocument.ParseAsync(ctx.Request.Body);
+            using JsonDocument body = await JsonDocument.ParseAsync(ctx.Request.Body);
             // The id must be a JSON string. Reveal is set only by the JSON literal true; the
             // string "true" leaves it false.
-            string? id = body.RootElement.TryGetProperty("id", out System.Text.Json.JsonElement i) && i.ValueKind == System.Text.Json.JsonValueKind.String ? i.GetString() : null;
-            bool reveal = body.RootElement.TryGetProperty("reveal", out System.Text.Json.JsonElement r) && r.ValueKind == System.Text.Json.JsonValueKind.True;
+            string? id = body.RootElement.TryGetProperty("id", out JsonElement i) && i.ValueKind == JsonValueKind.String ? i.GetString() : null;
+            bool reveal = body.RootElement.TryGetProperty("reveal", out JsonElement r) && r.ValueKind == JsonValueKind.True;
             // A missing id gives 400; if OpenAsync reports false, the result is 404.
             return id is null ? Results.BadRequest() : await local.OpenAsync(id, reveal) ? Results.NoContent() : Results.NotFound();
         }
@@ -190,7 +190,7 @@ public partial class Program
             // return URL passes IsSafeReturn for it.
             if (cleanOrigin is null || !access.MayAskToConnect(cleanOrigin) || !LocalAccess.IsSafeReturn(cleanOrigin, @return))
             {
-                return AgentPages.Html(ctx, AgentPages.Message("Verbindung nicht möglich", cleanOrigin is null ? "Die anfragende Seite ist ungültig." : $"{cleanOrigin} darf sich nicht mit selviTor Local verbinden. Erlaubte Websites lassen sich in den Einstellungen ergänzen.", "/"), 400);
+                return AgentPages.Html(ctx, AgentPages.Message("Verbindung nicht möglich", cleanOrigin is null ? "Die anfragende Seite ist ungültig." : $"{cleanOrigin} darf sich nicht mit selviTor Local verbinden. Erlaubte Websites lassen sich in den Einstellungen ergänzen.", "/"), StatusCodes.Status400BadRequest);
             }
             string displayName = AgentPages.Label(cleanOrigin, name);
             string nonce = access.NewNonce(cleanOrigin, @return, displayName);
@@ -201,14 +201,14 @@ public partial class Program
         {
             if (!IsTrustedRequest(ctx))
             {
-                return Results.StatusCode(403);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
             var form = await ctx.Request.ReadFormAsync();
             // The form must bring back a nonce that still matches a pending request; otherwise the
             // expired page is shown.
             if (access.TakeNonce(form["nonce"]) is not (var pendingOrigin, var pendingReturn, var pendingName))
             {
-                return AgentPages.Html(ctx, AgentPages.Message("Abgelaufen", "Die Anfrage ist abgelaufen – bitte noch einmal auf der Website verbinden.", "/"), 400);
+                return AgentPages.Html(ctx, AgentPages.Message("Abgelaufen", "Die Anfrage ist abgelaufen – bitte noch einmal auf der Website verbinden.", "/"), StatusCodes.Status400BadRequest);
             }
             if (form["decision"] != "allow")
             {
@@ -241,7 +241,7 @@ public partial class Program
         {
             if (!IsTrustedRequest(ctx))
             {
-                return Results.StatusCode(403);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
             var form = await ctx.Request.ReadFormAsync();
             await local.OpenAsync(form["id"].ToString(), form["reveal"] == "1");
@@ -252,7 +252,7 @@ public partial class Program
         {
             if (!IsTrustedRequest(ctx))
             {
-                return Results.StatusCode(403);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
             var form = await ctx.Request.ReadFormAsync();
             LocalSettings settings = local.GetSettings();
@@ -304,7 +304,7 @@ public partial class Program
         {
             if (!IsTrustedRequest(ctx))
             {
-                return Results.StatusCode(403);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
             await local.RebuildAsync();
             return Results.Redirect("/?saved=1");
@@ -314,7 +314,7 @@ public partial class Program
         {
             if (!IsTrustedRequest(ctx))
             {
-                return Results.StatusCode(403);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
             var form = await ctx.Request.ReadFormAsync();
             access.Disconnect(form["origin"].ToString());
