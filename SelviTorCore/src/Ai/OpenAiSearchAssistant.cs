@@ -292,13 +292,12 @@ public sealed partial class OpenAiSearchAssistant : ISearchAssistant
         // Non-string elements are skipped. Trimming happens before the length check, so "  " is
         // dropped. Distinct keeps the spelling of the first occurrence, so "KI" then "ki" leaves
         // "KI".
-        var keywords = values.EnumerateArray()
+        return values.EnumerateArray()
             .Where(e => e.ValueKind == JsonValueKind.String)
             .Select(e => e.GetString()!.Trim())
             .Where(k => k.Length > 0 && k.Length <= 60)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        return keywords;
     }
 
     /// <summary>

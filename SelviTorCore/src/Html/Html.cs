@@ -16,16 +16,12 @@ public readonly record struct PageImage(string Src, string Alt);
 /// </summary>
 public sealed class PageContent
 {
-    private string? _lang;
-    private bool _noIndex;
-    private bool _noFollow;
-
     public string Title { get; set; } = "";
     public string Description { get; set; } = "";
     public string? Canonical { get; set; }
-    public string? Lang { get => _lang; set => _lang = value; }
-    public bool NoIndex { get => _noIndex; set => _noIndex = value; }
-    public bool NoFollow { get => _noFollow; set => _noFollow = value; }
+    public string? Lang { get; set; }
+    public bool NoIndex { get; set; }
+    public bool NoFollow { get; set; }
     public string Text { get; set; } = "";
     public List<string> Links { get; } = [];
     public List<PageImage> Images { get; } = [];

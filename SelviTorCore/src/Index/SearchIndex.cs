@@ -298,8 +298,8 @@ public sealed partial class SearchIndex
         // Postings of deleted slots stay in the list, so i can exceed the live count; Min keeps
         // the numerator from going negative. With 100 live docs and i = 10: ln(1 + 90.5/10.5) ≈
         // 2.26.
-        var n2 = Math.Max(_liveDocs, 1);
-        d.Idf = MathF.Log(1f + (n2 - Math.Min(i, n2) + .5f) / (i + .5f));
+        var liveDocs = Math.Max(_liveDocs, 1);
+        d.Idf = MathF.Log(1f + (liveDocs - Math.Min(i, liveDocs) + .5f) / (i + .5f));
         return d;
     }
 
@@ -546,7 +546,7 @@ public sealed partial class SearchIndex
         {
             SortMode.NumDescending => meta.Num,
             SortMode.NumAscending => -meta.Num,
-            _ => (double)score
+            _ => score
         };
         // The heap keeps the lowest key on top. When it is full a hit enters only with a strictly
         // higher key, so equal keys keep the earlier hit. In the Num sorts the score does not
