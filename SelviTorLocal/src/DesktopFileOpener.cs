@@ -17,7 +17,7 @@ public sealed class DesktopFileOpener : IFileOpener
                 : Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             return Task.FromResult(true);
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or System.InvalidOperationException or FileNotFoundException)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {
             return Task.FromResult(false);
         }

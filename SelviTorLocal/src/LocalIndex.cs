@@ -145,12 +145,12 @@ public sealed partial class LocalIndex : IDisposable
             {
                 // Overlapping completions are deduplicated before the alternatives are reparsed as
                 // one space-separated query.
-                var fixed_ = QueryParser.Parse(string.Join(' ', alternatives.Distinct()));
-                hits = index.Search(fixed_, new SearchOptions { Count = count, AllowRelaxed = true });
+                var corrected = QueryParser.Parse(string.Join(' ', alternatives.Distinct()));
+                hits = index.Search(corrected, new SearchOptions { Count = count, AllowRelaxed = true });
                 // The results belong to substitute terms, so the response is marked relaxed.
                 relaxed = true;
                 // Snippets highlight both the typed terms and their replacements.
-                highlight.UnionWith(fixed_.HighlightTerms());
+                highlight.UnionWith(corrected.HighlightTerms());
             }
         }
         var results = hits.Hits.Select(h => ToResult(h.Doc, highlight)).ToList();

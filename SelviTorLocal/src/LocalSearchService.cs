@@ -46,7 +46,7 @@ public sealed class LocalSearchService : IDisposable
 
     // ---- search -------------------------------------------------------
 
-public Task<LocalAiResponse> AiSearchAsync(string query, CancellationToken ct = default) =>
+    public Task<LocalAiResponse> AiSearchAsync(string query, CancellationToken ct = default) =>
         Ai.SearchAsync(query, ct);
 
     public LocalStatus GetStatus()
